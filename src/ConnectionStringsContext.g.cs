@@ -137,7 +137,6 @@ namespace Ixvidor.Data
 
 namespace Ixvidor.Data
 {
-    [global::System.CodeDom.Compiler.GeneratedCodeAttribute("System.Text.Json.SourceGeneration", "11.0.15.7004")]
     internal partial class ConnectionStringsContext
     {
         private JsonTypeInfo<global::Ixvidor.Data.ConnectionStringsSettings>? _ConnectionStringsSettings;
@@ -187,7 +186,6 @@ namespace Ixvidor.Data
 
 namespace Ixvidor.Data
 {
-    [global::System.CodeDom.Compiler.GeneratedCodeAttribute("System.Text.Json.SourceGeneration", "11.0.15.7004")]
     internal partial class ConnectionStringsContext
     {
         private JsonTypeInfo<string>? _String;
