@@ -6,7 +6,6 @@ using System;
 using System.Collections.Generic;
 using System.ComponentModel.DataAnnotations;
 using Confio;
-using Ixvidor.Data;
 
 namespace Ixvidor.Data;
 

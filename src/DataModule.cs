@@ -2,7 +2,6 @@
  * Declares the ConnectionStrings settings context and registers the shared DatabaseRegistration
  * instance plus the startup hosted service.
  */
-using System.Data.Common;
 using Microsoft.Extensions.DependencyInjection;
 using Ixvidor.Core;
 using Ixvidor.Data.Internal;

@@ -8,7 +8,6 @@
 using System;
 using System.Data.Common;
 using System.Diagnostics.CodeAnalysis;
-using Confio;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.DependencyInjection.Extensions;
 using Ixvidor.Data.Internal;
